@@ -148,13 +148,15 @@ namespace VikingCodex.Codex
             }
             // Chooses defaults when metadata is silent. "creature.Boar" becomes "encounter",
             // "piece.x" or "recipe.x" becomes "native-recipe", and a bare item id becomes
-            // "native-material". A blank name falls back to the prefab, and a metadata category
-            // overrides the one passed in.
+            // "native-material". A metadata displayName or description overrides the one passed
+            // in, a blank name falls back to the prefab, and a metadata category overrides the one
+            // passed in.
             CodexEntry Entry(string id, string prefab, string name, string description, string category)
             {
                 CatalogMetadata meta = Meta(id, prefab);
                 return new CodexEntry {
-                    Id = id, Prefab = prefab, Name = string.IsNullOrEmpty(name) ? prefab : name, Description = description ?? "",
+                    Id = id, Prefab = prefab, Name = !string.IsNullOrEmpty(meta?.displayName) ? meta.displayName : string.IsNullOrEmpty(name) ? prefab : name,
+                    Description = !string.IsNullOrEmpty(meta?.description) ? meta.description : description ?? "",
                     DiscoveryBehavior = !string.IsNullOrEmpty(meta?.discoveryBehavior) ? meta.discoveryBehavior
                         : id.StartsWith("creature.", StringComparison.Ordinal) ? "encounter"
                         : id.StartsWith("piece.", StringComparison.Ordinal) || id.StartsWith("recipe.", StringComparison.Ordinal) ? "native-recipe" : "native-material",
