@@ -22,6 +22,27 @@ public sealed class WorldKnowledgeStore
     public IReadOnlyList<string> Entries => entries;
     public bool Recovered { get; private set; }
     public bool Contains(string id) => membership.Contains(id);
+
+    /// <summary>
+    /// Opens the world's history file in directory, creating the folder. A newer schema throws
+    /// UnsupportedSchemaException; any other failure of the main file falls back to its .bak and
+    /// sets Recovered, and where neither loads the constructor throws. With no file yet, a new
+    /// epoch starts an empty history, which the first commit writes.
+    /// </summary>
+    public WorldKnowledgeStore(string directory, long world)
+    {
+        World = world; entries = new List<string>(); membership = new HashSet<string>(StringComparer.Ordinal);
+        System.IO.Directory.CreateDirectory(directory);
+        path = System.IO.Path.Combine(directory, world.ToString(System.Globalization.CultureInfo.InvariantCulture) + ".history");
+        Epoch = Guid.NewGuid().ToString("N");
+        if (!System.IO.File.Exists(path)) return;
+        try { Load(path); }
+        catch (Exception e) when (e is not UnsupportedSchemaException)
+        {
+            Load(path + ".bak");
+            Recovered = true;
+        }
+    }
     /// <summary>
     /// The cursor is clamped to the range 0 to Count and at most MaxBatch ids are returned. With
     /// Count 100, cursor 90 yields 10 ids and cursor 200 yields none.
