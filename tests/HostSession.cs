@@ -27,5 +27,5 @@ public abstract class HostSession : IDisposable
         return output.ToString();
     }
 
-    public void Dispose() => Host?.Dispose();
+    public void Dispose() { Host?.Dispose(); Directory.Delete(Root, true); }
 }

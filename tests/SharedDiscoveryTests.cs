@@ -10,12 +10,14 @@ using Xunit;
 namespace VikingCodex.Tests;
 
 /// <summary>Example processes joined by the stand-in network, as the README starts them.</summary>
-public class SharedDiscoveryTests
+public class SharedDiscoveryTests : IDisposable
 {
     const string Status = "console vikingcodex status";
     readonly string root = Directory.CreateTempSubdirectory("codex-net").FullName;
 
     static int FreePort() { var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start(); var port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop(); return port; }
+
+    public void Dispose() => Directory.Delete(root, true);
 
     string Worlds(string name) => Path.Combine(root, name, "BepInEx", "config", "VikingCodex", "worlds");
 
