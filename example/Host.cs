@@ -160,7 +160,7 @@ public sealed class Host : IDisposable
     }
 
     /// <summary>The visible texts of the UI, top to bottom: buttons in brackets, dropdowns with their options, input fields.</summary>
-    public static List<string> Screen()
+    static List<string> Screen()
     {
         var lines = new List<string>(); var inside = new HashSet<GameObject>();
         foreach (var obj in Visible())

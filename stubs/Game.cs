@@ -27,7 +27,7 @@ public class Humanoid : Character
 public class Player : Humanoid
 {
     public static Player m_localPlayer;
-    public enum RequirementMode { CanBuild, IsKnown, CanAlmostBuild }
+    public enum RequirementMode { CanBuild }
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     public readonly HashSet<string> m_knownMaterial = new HashSet<string>(), m_knownRecipes = new HashSet<string>();
     public readonly Dictionary<string, int> m_knownStations = new Dictionary<string, int>();
@@ -60,7 +60,6 @@ public class Player : Humanoid
             : inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) >= r.GetAmount(qualityLevel) * amount);
     public bool HaveRequirements(Piece piece, RequirementMode mode)
     {
-        if (mode == RequirementMode.IsKnown) return IsRecipeKnown(piece.m_name);
         if (piece.m_craftingStation && !m_knownStations.ContainsKey(piece.m_craftingStation.m_name)) return false;
         return piece.m_resources.Where(r => r.m_resItem).All(r => inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) >= r.GetAmount(1));
     }

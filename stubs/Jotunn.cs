@@ -21,8 +21,8 @@ namespace Jotunn.Configs
 
 namespace Jotunn.Utils
 {
-    public enum CompatibilityLevel { NotEnforced, EveryoneMustHaveMod }
-    public enum VersionStrictness { None, Major, Minor, Patch }
+    public enum CompatibilityLevel { EveryoneMustHaveMod }
+    public enum VersionStrictness { Patch }
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class NetworkCompatibilityAttribute : Attribute
     {
@@ -88,7 +88,7 @@ namespace Jotunn.Managers
         public static void BlockInput(bool block) => InputBlocked = block;
         Font averia;
         public Font AveriaSerif => averia ? averia : averia = new Font { name = "AveriaSerifLibre-Bold" };
-        public ColorBlock ValheimScrollbarHandleColorBlock => new ColorBlock { normalColor = new Color(.8f, .5f, .2f) };
+        public ColorBlock ValheimScrollbarHandleColorBlock => new ColorBlock();
 
         static GameObject Place(GameObject obj, Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, float width, float height)
         {
@@ -112,7 +112,7 @@ namespace Jotunn.Managers
         public GameObject CreateText(string text, Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, Font font, int fontSize, Color color, bool outline, Color outlineColor, float width, float height, bool addContentSizeFitter)
         {
             GameObject obj = Place(new GameObject("Text", typeof(RectTransform), typeof(Text)), parent, anchorMin, anchorMax, position, width, height);
-            Text label = obj.GetComponent<Text>(); label.text = text; label.font = font; label.fontSize = fontSize; label.color = color;
+            Text label = obj.GetComponent<Text>(); label.text = text; label.fontSize = fontSize; label.color = color;
             return obj;
         }
         public GameObject CreateDropDown(Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position, int fontSize, float width, float height)

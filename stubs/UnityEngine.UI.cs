@@ -49,7 +49,6 @@ namespace UnityEngine.UI
     {
         string value = "";
         public string text { get => value; set => this.value = value ?? ""; }
-        public Font font;
         public int fontSize = 14;
         public TextAnchor alignment;
         public bool supportRichText = true, resizeTextForBestFit;
@@ -73,12 +72,12 @@ namespace UnityEngine.UI
     public class GraphicRaycaster : Behaviour { }
     public class CanvasScaler : Behaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
+        public enum ScaleMode { ScaleWithScreenSize }
         public ScaleMode uiScaleMode; public Vector2 referenceResolution; public float matchWidthOrHeight;
     }
 
-    public struct Navigation { public Mode mode; public enum Mode { None, Automatic } }
-    public struct ColorBlock { public Color normalColor, highlightedColor, pressedColor; }
+    public struct Navigation { public Mode mode; public enum Mode { None } }
+    public struct ColorBlock { }
 
     public class Selectable : Behaviour
     {
@@ -139,15 +138,15 @@ namespace UnityEngine.UI
 
     public class Scrollbar : Selectable
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+        public enum Direction { BottomToTop }
         public Direction direction;
         public RectTransform handleRect;
     }
 
     public class ScrollRect : Behaviour
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
-        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
+        public enum MovementType { Clamped }
+        public enum ScrollbarVisibility { Permanent }
         public RectTransform viewport, content;
         public bool horizontal, vertical, inertia;
         public MovementType movementType;

@@ -84,10 +84,7 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
     }
 
     public class Behaviour : Component { public bool enabled { get; set; } = true; }
@@ -105,8 +102,6 @@ namespace UnityEngine
             parentTransform = value;
             value?.children.Add(this);
         }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public Vector3 localScale { get; set; } = Vector3.one;
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
     }
@@ -195,8 +190,7 @@ namespace UnityEngine
     }
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite();
     }
     public sealed class Font : Object { }
 
