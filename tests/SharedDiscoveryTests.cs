@@ -87,6 +87,7 @@ public class SharedDiscoveryTests : IDisposable
         using var dave = Start("Dave");
         dave.Send($"join {port}"); dave.Send("pickup Stone");
         Assert.Contains("pending 0", dave.Until("Sharing disabled", Status));
+        Thread.Sleep(3000);
         Assert.Contains("Sharing enabled; history 2", server.Until("history 2", Status));
     }
 }
