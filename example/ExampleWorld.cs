@@ -22,6 +22,7 @@ public static class ExampleWorld
     {
         foreach (var word in Words) Localization.instance.AddWord(word.Key, word.Value);
         var prefabs = new GameObject("Prefabs"); prefabs.SetActive(false);
+        Sprite Blank() => Sprite.Create(new Texture2D(32, 32, TextureFormat.RGBA32, false), new Rect(0, 0, 32, 32), new Vector2(.5f, .5f));
         GameObject Prefab(string name) { var obj = new GameObject(name); obj.transform.SetParent(prefabs.transform, false); return obj; }
         ItemDrop Item(string name, string token, ItemDrop.ItemData.ItemType type, int stack = 50, Skills.SkillType skill = Skills.SkillType.None, int quality = 1, float food = 0, float stamina = 0)
         {
@@ -29,7 +30,7 @@ public static class ExampleWorld
             var shared = drop.m_itemData.m_shared;
             shared.m_name = "$" + token; shared.m_description = "$item_description"; shared.m_itemType = type; shared.m_maxStackSize = stack;
             shared.m_skillType = skill; shared.m_maxQuality = quality; shared.m_food = food; shared.m_foodStamina = stamina;
-            shared.m_icons = new[] { Sprite.Create(new Texture2D(32, 32, TextureFormat.RGBA32, false), new Rect(0, 0, 32, 32), new Vector2(.5f, .5f)) };
+            shared.m_icons = new[] { Blank() };
             database.m_items.Add(drop.gameObject);
             return drop;
         }
@@ -51,7 +52,7 @@ public static class ExampleWorld
         {
             var piece = obj.AddComponent<Piece>();
             piece.m_name = "$" + token; piece.m_description = "$piece_description"; piece.m_craftingStation = at; piece.m_resources = resources;
-            piece.m_icon = Sprite.Create(new Texture2D(32, 32, TextureFormat.RGBA32, false), new Rect(0, 0, 32, 32), new Vector2(.5f, .5f));
+            piece.m_icon = Blank();
             scene.m_prefabs.Add(obj);
         }
         Piece(workbench, "piece_workbench", null, Need(wood, 10));

@@ -213,6 +213,7 @@ namespace UnityEngine
     {
         static readonly HashSet<KeyCode> pressed = new HashSet<KeyCode>();
         static readonly List<IEnumerator> coroutines = new List<IEnumerator>();
+        static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
         public static double Clock { get; private set; }
         public static bool QuitRequested { get; internal set; }
         internal static bool IsPressed(KeyCode key) => pressed.Contains(key);
@@ -228,7 +229,9 @@ namespace UnityEngine
         }
         internal static void Call(object target, string method)
         {
-            MethodInfo info = target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+            // Each type's message method is looked up once, since Update is called every frame.
+            if (!methods.TryGetValue((target.GetType(), method), out MethodInfo info))
+                methods[(target.GetType(), method)] = info = target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
             if (info != null) Guard(() => { info.Invoke(target, null); return true; });
         }
         // As in the engine, an exception in one behaviour is logged and the frame goes on.
