@@ -101,6 +101,8 @@ sealed class ExampleProcess : IDisposable
     public ExampleProcess(string root, string[] args)
     {
         var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+        // The accuracy-capture test sets this variable in the test process while these run beside it.
+        info.Environment.Remove("VIKING_CODEX_ACCURACY_CAPTURE");
         foreach (var arg in new[] { typeof(Host).Assembly.Location, "--root", root }.Concat(args)) info.ArgumentList.Add(arg);
         process = Process.Start(info);
         process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
