@@ -335,7 +335,7 @@ namespace VikingCodex.Codex
         internal IEnumerable<CodexEntry> RelatedTo(CodexEntry entry)
         {
             List<string> ids;
-            return related.TryGetValue(entry.Prefab, out ids) ? ids.Where(Entries.ContainsKey).Select(id => Entries[id]) : Enumerable.Empty<CodexEntry>();
+            return related.TryGetValue(entry.Prefab, out ids) ? ids.Where(id => Entries.ContainsKey(id)).Select(id => Entries[id]) : Enumerable.Empty<CodexEntry>();
         }
 
         /// <summary>

@@ -494,7 +494,8 @@ internal sealed class CodexPanel : IDisposable {
             var clues = clueRequirements.Where(r => r?.m_resItem && Player.m_localPlayer.IsMaterialKnown(r.m_resItem.m_itemData.m_shared.m_name)).Select(r => Localization.instance.Localize(r.m_resItem.m_itemData.m_shared.m_name)).Distinct().Take(3).ToArray();
             var clueBlock = clues.Length == 0 ? "" : "\n\nClues from materials you know\n" + string.Join(", ", clues);
             details.text = $"Undiscovered\n{entry.Biome} · {entry.Category}\n\nDiscovery clue\n{view.Hint}{clueBlock}\n\n" + kind;
-            FitDetails();
+            // Clearing renderedDetail makes the full text be written again once it is shown.
+            renderedDetail = string.Empty; FitDetails();
             return;
         }
         detailIcon.sprite = entry.Icon ? entry.Icon : fallbackIcon;
