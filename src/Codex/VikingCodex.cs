@@ -225,24 +225,24 @@ namespace VikingCodex.Codex
             GameObject[] prefabs = ZNetScene.instance.m_prefabs.Concat(ZNetScene.instance.m_nonNetViewPrefabs).Where(p => p).Distinct().ToArray();
             for (int i = 0; i < prefabs.Length; i++)
             {
-                GameObject prefab2 = prefabs[i];
-                Isolate(prefab2.name, () =>
+                GameObject prefab = prefabs[i];
+                Isolate(prefab.name, () =>
                 {
                 // A single prefab can yield both a creature entry and a piece entry.
-                Character character = prefab2.GetComponent<Character>();
-                if (character && !(character is Player) && Base("creature." + prefab2.name, prefab2.name) && Meta("creature." + prefab2.name, prefab2.name)?.visibility != "exclude")
+                Character character = prefab.GetComponent<Character>();
+                if (character && !(character is Player) && Base("creature." + prefab.name, prefab.name) && Meta("creature." + prefab.name, prefab.name)?.visibility != "exclude")
                 {
-                    CodexEntry entry = Entry("creature." + prefab2.name, prefab2.name, character.m_name, "", character.m_boss ? "Bosses" : "Creatures");
+                    CodexEntry entry = Entry("creature." + prefab.name, prefab.name, character.m_name, "", character.m_boss ? "Bosses" : "Creatures");
                     entry.Creature = character; local[entry.Id] = entry;
                 }
-                Piece piece = prefab2.GetComponent<Piece>();
+                Piece piece = prefab.GetComponent<Piece>();
                 // Pieces need to be enabled and have at least one resource; a piece with no build
                 // cost gets no entry.
                 if (piece && piece.m_enabled && piece.m_resources != null && piece.m_resources.Length > 0 &&
-                    Base("piece." + prefab2.name, prefab2.name) && Meta("piece." + prefab2.name, prefab2.name)?.visibility != "exclude")
+                    Base("piece." + prefab.name, prefab.name) && Meta("piece." + prefab.name, prefab.name)?.visibility != "exclude")
                 {
-                    CodexEntry entry = Entry("piece." + prefab2.name, prefab2.name, piece.m_name, piece.m_description,
-                        prefab2.GetComponent<CraftingStation>() ? "Crafting stations" : "Building pieces");
+                    CodexEntry entry = Entry("piece." + prefab.name, prefab.name, piece.m_name, piece.m_description,
+                        prefab.GetComponent<CraftingStation>() ? "Crafting stations" : "Building pieces");
                     entry.Piece = piece; entry.Icon = piece.m_icon; local[entry.Id] = entry;
                 }
                 });
