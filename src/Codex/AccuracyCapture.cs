@@ -91,7 +91,7 @@ internal static class AccuracyCapture {
         if(c is ItemDrop || c is Character || c is CharacterDrop || c is Pickable || c is PickableItem || c is Fish || c is Beehive || c is SapCollector || c is CreatureSpawner || c is SpawnArea || c is Plant || c is Trader || c is TreeBase || c is TreeLog || c is MineRock || c is MineRock5 || c is Destructible || c is Container || c is CookingStation || c is Fermenter || c is Smelter || c is DungeonGenerator || c is OfferingBowl || c is EggGrow || c is Growup || c is Procreation || c is Feast) {
         if(c is DungeonGenerator) { if(biome!="") dungeonThemes.Add(System.Tuple.Create(System.Convert.ToInt64(Field(c,"m_themes")),biome,origin)); }
         if(c is ItemDrop && biome!="") Source(go,biome,"loose-item",origin);
-        if(c is Character ch2 && !(c is Player) && biome!="") Source(go,biome,"creature",origin);
+        if(c is Character && !(c is Player) && biome!="") Source(go,biome,"creature",origin);
         // Each drop-table field is probed on every matching component; a component lacking the
         // field produces no edges because Field and Values both fall back to empty.
         foreach(var field in new[]{"m_dropItems","m_dropWhenDestroyed","m_defaultItems","m_extraDrops"}) foreach(var drop in Values(Field(Field(c,field),"m_drops"))) Edge(obj,Field(drop,"m_item"),owner+"."+field);
