@@ -56,7 +56,7 @@ namespace VikingCodex
             harmony = new Harmony(Guid); harmony.PatchAll(typeof(Plugin).Assembly);
             CommandManager.Instance.AddConsoleCommand(new VikingCodex.Compatibility.DiagnosticsCommand());
             if (!GUIManager.IsHeadless()) { panel = new Codex.UI.CodexPanel(this); mainMenu = new Codex.UI.MainMenu(); }
-            Logger.LogInfo($"Viking Codex {Version}, protocol 2. Player runtime acceptance remains pending.");
+            Logger.LogInfo($"Viking Codex {Version}, protocol {Core.Protocol.Version}. Player runtime acceptance remains pending.");
         }
 
         internal void ReloadRegistry()

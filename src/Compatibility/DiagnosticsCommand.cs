@@ -69,7 +69,7 @@ namespace VikingCodex.Compatibility
                 {
                     case "status":
                         print(string.Format("Viking Codex {0}; protocol {1}; {2}",
-                            "1.0.9", 2, plugin.Sync.Status));
+                            Plugin.Version, Core.Protocol.Version, plugin.Sync.Status));
                         print(plugin.Sync.Diagnostics);
                         print(string.Format("Registry: {0} entries, {1} eligible materials, {2} unclassified; last build {3:F1} ms.",
                             plugin.Registry.Entries.Count, plugin.Registry.Materials.Count,
