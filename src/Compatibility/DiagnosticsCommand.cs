@@ -48,7 +48,7 @@ namespace VikingCodex.Compatibility
         {
             Action<string> print = delegate(string value)
             {
-                if ((UnityEngine.Object)terminal != (UnityEngine.Object)null)
+                if (terminal != null)
                     terminal.AddString(value);
                 Plugin.Log.LogInfo(value);
             };
@@ -115,7 +115,7 @@ namespace VikingCodex.Compatibility
                                     Cell(entry.Id), Cell(Localization.instance.Localize(entry.Name)),
                                     Cell(entry.Biome), Cell(entry.Category),
                                     entry.Order.ToString(CultureInfo.InvariantCulture),
-                                    entry.Shareable.ToString(), ((UnityEngine.Object)entry.Icon != (UnityEngine.Object)null).ToString()
+                                    entry.Shareable.ToString(), (entry.Icon != null).ToString()
                                 }));
                             }
                         }
